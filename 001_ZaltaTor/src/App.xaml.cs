@@ -1,0 +1,12 @@
+using System.Windows;
+using ZaltaTor.Main;
+using System.Net.Http;
+
+namespace ZaltaTor;
+
+/// <summary>
+/// Interaction logic for App.xaml
+/// </summary>
+public partial class App : Application
+{
+}
