@@ -1,0 +1,13 @@
+namespace IxvaZo
+{
+    public enum ELogLevel
+    {
+        Debug,
+        Info,
+        Verbose,
+        Warning,
+        Error,
+        Success,
+        Override,
+    }
+}

@@ -1,0 +1,12 @@
+namespace IxvaZo.Localization
+{
+    public enum ERegion
+    {
+        Unknown,
+        Africa,
+        Americas,
+        Asia,
+        Europe,
+        Oceania,
+    }
+}
