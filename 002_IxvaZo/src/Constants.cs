@@ -7,6 +7,10 @@ namespace IxvaZo
         public static readonly string LauncherWorkingPath = Path.Combine(AppData, "Working");
         public static readonly string ExecutableName = "Bratevex EU Launcher.exe";
         public static readonly string MainCDNServer = "launcher-cdn.example";
+        /// <summary>
+        /// The game's depot; depot 0 is the launcher itself.
+        /// </summary>
+        public static readonly uint GameAppID = 1;
 
         public static string GetCDNConfigurationURL()
         {
