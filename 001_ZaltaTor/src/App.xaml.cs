@@ -2,7 +2,7 @@ using System.Windows;
 using ZaltaTor.Main;
 using System.Net.Http;
 
-namespace ZaltaTor;
+namespace ZaltaTor.Main;
 
 /// <summary>
 /// Interaction logic for App.xaml

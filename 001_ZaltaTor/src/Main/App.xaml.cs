@@ -305,7 +305,7 @@ public partial class App : Application
     private void StartMainWindow()
     {
         SettingsService l_SR = new();
-        MainWindowViewModel l_VM = new(new(new(new(Constants.GameAppID), l_SR), l_SR), new());
+        MainWindowViewModel l_VM = new(new(new(new(Constants.GameAppID)), l_SR), new());
         MainWindow = new Main.MainWindow()
         {
             DataContext = l_VM

@@ -39,28 +39,29 @@ namespace ZaltaTor.Services
                 var l_Count     = Math.Max(p_News.Count, l_NewsBackend.Length);
                 var l_BackEndIdx = -1;
 
-                // i counts down from the last slot while l_BackEndIdx counts up from 0, so the two
-                // always sum to l_Count - 1.
+                // i counts down the slots left while l_BackEndIdx counts up from 0: the item at
+                // l_BackEndIdx is edited or added, and past the response's end the extra item at
+                // its length is removed, so the list keeps the response's order.
                 for (var i = l_Count - 1; i >= 0; --i)
                 {
                     l_BackEndIdx++;
 
                     if (l_NewsBackend.Length <= l_BackEndIdx) {
-                        p_ViewModel.RemoveNewsOnUIThread(i);
+                        p_ViewModel.RemoveNewsOnUIThread(l_NewsBackend.Length);
                         continue;
                     }
 
                     if (p_News.Count <= l_BackEndIdx) {
-                        p_ViewModel.AddNewsOnUIThread(CutTimeFromDate(l_NewsBackend[i].date),
-                            TruncateWithWords(l_NewsBackend[i].title, 30),
-                            new Uri(l_NewsBackend[i].image),
-                            NEWS_ARTICLE_URL + l_NewsBackend[i].id);
+                        p_ViewModel.AddNewsOnUIThread(CutTimeFromDate(l_NewsBackend[l_BackEndIdx].date),
+                            TruncateWithWords(l_NewsBackend[l_BackEndIdx].title, 30),
+                            new Uri(l_NewsBackend[l_BackEndIdx].image),
+                            NEWS_ARTICLE_URL + l_NewsBackend[l_BackEndIdx].id);
                     }
                     else {
-                        p_ViewModel.EditNewsOnUIThread(i, CutTimeFromDate(l_NewsBackend[i].date),
-                            TruncateWithWords(l_NewsBackend[i].title, 30),
-                            new Uri(l_NewsBackend[i].image),
-                            NEWS_ARTICLE_URL + l_NewsBackend[i].id);
+                        p_ViewModel.EditNewsOnUIThread(l_BackEndIdx, CutTimeFromDate(l_NewsBackend[l_BackEndIdx].date),
+                            TruncateWithWords(l_NewsBackend[l_BackEndIdx].title, 30),
+                            new Uri(l_NewsBackend[l_BackEndIdx].image),
+                            NEWS_ARTICLE_URL + l_NewsBackend[l_BackEndIdx].id);
                     }
                 }
             }, false);
