@@ -704,6 +704,25 @@ namespace ZaltaTor.Components.GameCard
 
         public void Action_Menu_Uninstall_Confirmation(object p_Sender, RoutedEventArgs p_E)
         {
+	        Window.GetWindow((DependencyObject)p_Sender)?.Close();
+
+	        string messageToShow = string.Empty;
+	        switch (GameCardService.DepotInstance.DoUninstall())
+	        {
+		        case DepotInstance.EUninstallResult.GameIsRunning:
+			        messageToShow = "The game is running, please close it before uninstalling!";
+			        break;
+
+		        case DepotInstance.EUninstallResult.Error:
+			        messageToShow = "Something wrong happened!";
+			        break;
+	        }
+
+	        if (!string.IsNullOrEmpty(messageToShow))
+	        {
+		        MessageWindow message = new(Application.Current.MainWindow, messageToShow, null, true, true);
+		        message.ShowDialog();
+	        }
         }
 
         public void OnLoaded()
