@@ -7,14 +7,14 @@ namespace IxvaZo.Network
     /// </summary>
     public class WebResponse
     {
-        public BNetHttpResponse Response { get; private set; }
+        private readonly BNetHttpResponse m_Response;
 
-        public bool IsSuccessStatusCode => Response != null && Response.IsSuccessStatusCode;
-        public string BodyString => Response?.OutputMemoryStream == null ? null : Encoding.UTF8.GetString(Response.OutputMemoryStream.ToArray());
+        public bool IsSuccessStatusCode => m_Response != null && m_Response.IsSuccessStatusCode;
+        public string BodyString => m_Response?.OutputMemoryStream == null ? null : Encoding.UTF8.GetString(m_Response.OutputMemoryStream.ToArray());
 
         public WebResponse(BNetHttpResponse p_Response)
         {
-            Response = p_Response;
+            m_Response = p_Response;
         }
     }
 }
