@@ -60,6 +60,21 @@ namespace IxvaZo.Tests
         }
 
         [Fact]
+        public void Get_ReconnectsWhenThePooledConnectionWasClosed()
+        {
+            const string l_Reply = "HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\nok";
+            using TestHttpServer l_Server = new TestHttpServer(l_Reply, l_Reply) { CloseAfterReply = true };
+            BNetHttpClient l_Client = NewClient();
+
+            Assert.True(l_Client.Get(new Uri(l_Server.Url)).IsSuccessStatusCode);
+            Thread.Sleep(200);
+            BNetHttpResponse l_Response = l_Client.Get(new Uri(l_Server.Url));
+
+            Assert.True(l_Response.IsSuccessStatusCode, l_Response.ReasonPhrase);
+            Assert.Equal("ok", Body(l_Response));
+        }
+
+        [Fact]
         public void Get_RefusesAMalformedStatusLine()
         {
             using TestHttpServer l_Server = new TestHttpServer("HTTP/1.0 200 OK\r\nContent-Length: 0\r\n\r\n", "HTTP/1.0 200 OK\r\nContent-Length: 0\r\n\r\n");

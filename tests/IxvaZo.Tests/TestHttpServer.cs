@@ -13,6 +13,10 @@ namespace IxvaZo.Tests
         private readonly TcpListener m_Listener = new TcpListener(IPAddress.Loopback, 0);
         private readonly Queue<string> m_Replies;
         public int Requests;
+        /// <summary>
+        /// Closes each connection after its first reply, as a server does with an idle one.
+        /// </summary>
+        public bool CloseAfterReply;
 
         public string Url => $"http://127.0.0.1:{((IPEndPoint)m_Listener.LocalEndpoint).Port}/file";
 
@@ -57,6 +61,8 @@ namespace IxvaZo.Tests
                     }
                     byte[] l_Bytes = Encoding.ASCII.GetBytes(l_Reply);
                     l_Stream.Write(l_Bytes, 0, l_Bytes.Length);
+                    if (CloseAfterReply)
+                        return;
                 }
             }
         }

@@ -93,7 +93,7 @@ namespace IxvaZo.Network
 					FullyParsed = true;
 				else if (HasBody == true && m_ChunkedEncoding == true && m_ChunkedLastRecieved == true)
 					FullyParsed = true;
-				else if (HasBody == false)
+				else if (HasBody == false && m_HeadersParsed)
 					FullyParsed = p_Connection.Socket.Available == 0;
 				else
 					FullyParsed = false;
