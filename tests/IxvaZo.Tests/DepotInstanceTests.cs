@@ -153,6 +153,28 @@ namespace IxvaZo.Tests
 
             Assert.Contains("depot manifest", l_Depot.LatestError);
             Assert.Contains("404", l_Depot.LatestError);
+
+            // Retry fetches the manifests again.
+            CdnDepot.Publish(910005, GameManifest(1), s_GameFiles);
+            Assert.Equal(EScanResult.Success, l_Depot.DoScan());
+            Assert.Null(l_Depot.LatestError);
+            CdnDepot.WaitFor(l_Depot, EStatus.Installable);
+        }
+
+        [Fact]
+        public void Launcher_FailedDownloadEndsInUpdateFailed()
+        {
+            CdnDepot.Reset(0);
+            CdnDepot.Publish(0, new DepotManifest { BuildNumber = 4, BuildVersionText = "4" }, new Dictionary<string, string> { ["launcher-missing.txt"] = "never served" });
+            File.Delete(Path.Combine(CdnDepot.Root, "depots", "0", "builds", "4", "launcher-missing.txt"));
+            using DepotInstance l_Depot = new DepotInstance(0);
+
+            CdnDepot.WaitFor(l_Depot, EStatus.UpdateAvailable);
+            Assert.Equal(EUpdateResult.Success, l_Depot.DoUpdate());
+            CdnDepot.WaitFor(l_Depot, EStatus.UpdateFailed);
+
+            Assert.Contains("launcher-missing.txt", l_Depot.LatestError);
+            File.Delete(Path.Combine(Constants.LauncherInstallPath, "launcher-missing.txt"));
         }
 
         [Fact]
