@@ -16,11 +16,14 @@ namespace IxvaZo.Tests
         public static readonly string Root = Environment.GetEnvironmentVariable("CDN_ROOT") ?? "/tmp/launcher-cdn";
 
         /// <summary>
-        /// Starts the depot afresh: its saved config is deleted.
+        /// Starts the depot afresh: its saved config and its files on the CDN are deleted.
         /// </summary>
         public static void Reset(uint p_DepotID)
         {
             File.Delete(new DepotConfig(p_DepotID).GetFullPath());
+            string l_Depot = Path.Combine(Root, "depots", p_DepotID.ToString());
+            if (Directory.Exists(l_Depot))
+                Directory.Delete(l_Depot, true);
             File.WriteAllText(Path.Combine(Root, "cdn_configuration.json"), "{\"Regions\":[{\"Region\":\"Europe\",\"Servers\":[\"launcher-cdn.example\"]}]}");
         }
 
