@@ -13,7 +13,10 @@ namespace IxvaZo.Tests
     /// </summary>
     public static class CdnDepot
     {
-        public static readonly string Root = Environment.GetEnvironmentVariable("CDN_ROOT") ?? "/tmp/launcher-cdn";
+        /// <summary>
+        /// The stand-in's default folder, never the sample in stubs/cdn/sample.
+        /// </summary>
+        public static readonly string Root = "/tmp/launcher-cdn";
 
         /// <summary>
         /// Starts the depot afresh: its saved config and its files on the CDN are deleted.

@@ -1,0 +1,12 @@
+[
+  {
+    "login": {
+      "auth": "Online",
+      "queue": "Online"
+    },
+    "game": {
+      "world": "Online",
+      "chat": "Offline"
+    }
+  }
+]

@@ -1,0 +1,5 @@
+@echo off
+echo Start option:
+type option.txt
+echo.
+pause
