@@ -139,7 +139,7 @@ namespace IxvaZo.Depot
                         StartStep(EStatus.PlayFilesCreation, CreateFiles);
                         break;
                     case EStatus.PlayFilesCreation:
-                        StartStep(EStatus.PlayRunGame, () => Process.Start(new ProcessStartInfo(Path.Combine(InstallPath, DepotManifest.Executable)) { WorkingDirectory = InstallPath }));
+                        StartStep(EStatus.PlayRunGame, () => StartInInstallPath(DepotManifest.Executable));
                         break;
                     case EStatus.PlayRunGame:
                         Status = EStatus.Playable;
@@ -293,7 +293,7 @@ namespace IxvaZo.Depot
 
         private void OnStepFailed(Exception p_Exception)
         {
-            if (Status >= EStatus.PlaySetup && Status <= EStatus.PlayRunGame)
+            if (IsPlaying())
             {
                 m_PlayErrors.Enqueue(p_Exception.Message);
                 Status = EStatus.Playable;
@@ -306,7 +306,12 @@ namespace IxvaZo.Depot
 
         private bool IsBusy()
         {
-            return (Status >= EStatus.FetchingCdnInfo && Status <= EStatus.Scanning) || Status == EStatus.Updating || (Status >= EStatus.PlaySetup && Status <= EStatus.PlayRunGame);
+            return (Status >= EStatus.FetchingCdnInfo && Status <= EStatus.Scanning) || Status == EStatus.Updating || IsPlaying();
+        }
+
+        private bool IsPlaying()
+        {
+            return Status >= EStatus.PlaySetup && Status <= EStatus.PlayRunGame;
         }
 
         private bool IsGameRunning()
@@ -392,13 +397,18 @@ namespace IxvaZo.Depot
 
         private void InstallRuntime()
         {
-            using Process l_Process = Process.Start(new ProcessStartInfo(Path.Combine(InstallPath, DepotManifest.Runtime)) { WorkingDirectory = InstallPath });
+            using Process l_Process = StartInInstallPath(DepotManifest.Runtime);
             l_Process.WaitForExit();
             if (l_Process.ExitCode != 0)
                 throw new Exception($"The runtime install failed with exit code {l_Process.ExitCode}");
 
             m_DepotConfig.RuntimeInstalled = true;
             m_DepotConfig.Save();
+        }
+
+        private Process StartInInstallPath(string p_File)
+        {
+            return Process.Start(new ProcessStartInfo(Path.Combine(InstallPath, p_File)) { WorkingDirectory = InstallPath });
         }
 
         private void CreateFiles()
