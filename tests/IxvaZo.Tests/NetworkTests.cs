@@ -36,6 +36,22 @@ namespace IxvaZo.Tests
             Assert.Equal("hello world", l_Response.BodyString);
         }
 
+        [Theory]
+        [InlineData("HTTP/1.1 200 OK\r\nContent-Le|ngth: 2\r\n\r\nok", HttpStatusCode.OK, "ok")]
+        [InlineData("HTTP/1.1 200 OK\r\nSet-Cookie: a=1\r\nSet-Cookie: b=2\r\nContent-Length: 2\r\n\r\nok", HttpStatusCode.OK, "ok")]
+        [InlineData("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n2\r\nok\r\n0\r\n|\r\n", HttpStatusCode.OK, "ok")]
+        [InlineData("HTTP/1.1 304 Not Modified\r\nContent-Length: 5\r\n\r\n", HttpStatusCode.NotModified, "")]
+        public void Get_ReadsTheWholeReplyAndNoMore(string p_Reply, HttpStatusCode p_StatusCode, string p_Body)
+        {
+            using TestHttpServer l_Server = new TestHttpServer(p_Reply);
+
+            BNetHttpResponse l_Response = NewClient().Get(new Uri(l_Server.Url), null, true);
+
+            Assert.Equal(p_StatusCode, l_Response.StatusCode);
+            Assert.True(l_Response.FullyParsed);
+            Assert.Equal(p_Body, Body(l_Response));
+        }
+
         [Fact]
         public void Get_GivesA404BackWithoutRetrying()
         {

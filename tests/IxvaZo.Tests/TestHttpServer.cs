@@ -6,7 +6,8 @@ namespace IxvaZo.Tests
 {
     /// <summary>
     /// An HTTP/1.1 server on 127.0.0.1 that answers each request with the next of the given raw
-    /// replies, keeping the connection open between them.
+    /// replies, keeping the connection open between them. A '|' in a reply splits it into writes
+    /// 100 ms apart, so the client reads it in pieces.
     /// </summary>
     public sealed class TestHttpServer : IDisposable
     {
@@ -59,8 +60,14 @@ namespace IxvaZo.Tests
                         if (!m_Replies.TryDequeue(out l_Reply))
                             return;
                     }
-                    byte[] l_Bytes = Encoding.ASCII.GetBytes(l_Reply);
-                    l_Stream.Write(l_Bytes, 0, l_Bytes.Length);
+                    string[] l_Parts = l_Reply.Split('|');
+                    for (int i = 0; i < l_Parts.Length; i++)
+                    {
+                        if (i > 0)
+                            Thread.Sleep(100);
+                        byte[] l_Bytes = Encoding.ASCII.GetBytes(l_Parts[i]);
+                        l_Stream.Write(l_Bytes, 0, l_Bytes.Length);
+                    }
                     if (CloseAfterReply)
                         return;
                 }

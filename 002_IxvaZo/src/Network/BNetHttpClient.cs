@@ -152,7 +152,11 @@ namespace IxvaZo.Network
 
                     l_Request.Send(l_Connection);
                     if (p_Token.IsCancellationRequested)
+                    {
+                        // The reply is left unread, so the connection is closed, not pooled.
+                        l_WasErrored = true;
                         break;
+                    }
 
                     l_Response = new BNetHttpResponse(l_Request, p_OutputStream);
                     l_Response.Read(l_Connection, p_ProgressDelegate != null ? new BNetHttpResponse.ProgressDelegate((ulong p_Downloaded, ulong? p_Size) => p_ProgressDelegate.Invoke(l_Retry, MaxRetry, p_Downloaded, p_Size)) : null);

@@ -112,6 +112,10 @@ namespace IxvaZo.Network
 		{
 			int headersFinishPos = Search(m_Connection.Buffer, m_BufferPosition, m_BufferLastRead, s_HeaderEnding);
 
+			// Headers that arrive over several reads are read on until their ending is in the buffer.
+			while (headersFinishPos == -1 && ReadFromStream())
+				headersFinishPos = Search(m_Connection.Buffer, m_BufferPosition, m_BufferLastRead, s_HeaderEnding);
+
 			if (headersFinishPos == -1)
 			{
 				HandleError((HttpStatusCode)(-1), "Invalid headers received (1)");
@@ -175,7 +179,8 @@ namespace IxvaZo.Network
 				string name = line.Substring(0, sepPosition).Trim();
 				string value = line.Substring(sepPosition + 2).Trim();
 
-				m_HeadersStore.Add(name, value);
+				// A repeated header, such as Set-Cookie, keeps its last value.
+				m_HeadersStore[name] = value;
 			}
 
 			string contentLength;
@@ -326,6 +331,8 @@ namespace IxvaZo.Network
 
 					m_BufferPosition += s_LineEnding.Length;
 					m_IsInChunkedSection = false;
+					// The zero-size chunk ends the body, also when its CRLF came in a later read.
+					m_ChunkedLastRecieved = m_CurrentChunkSize == 0;
 				}
 
 				return m_BufferLastRead - m_BufferPosition > 0;
@@ -382,7 +389,7 @@ namespace IxvaZo.Network
 				if (m_ChunkedEncoding && m_ChunkedLastRecieved)
 					return false;
 
-				if (m_ReceivedDataLength >= m_ContentLength)
+				if (HasBody == false || m_ReceivedDataLength >= m_ContentLength)
 					return false;
 
 				m_BufferLastRead = m_Connection.SocketStream.Read(m_Connection.Buffer, positionInBuffer, maxToRead) + positionInBuffer;
