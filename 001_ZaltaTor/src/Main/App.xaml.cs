@@ -1,5 +1,6 @@
 using IWshRuntimeLibrary;
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -80,12 +81,22 @@ public partial class App : Application
             foreach (Process l_Process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Constants.ExecutableName)))
             {
                 // Only a copy running from the working folder counts as the open launcher, since
-                // copies in other folders only relaunch. If no such process is found, startup
-                // continues.
-                if (l_Process.Id != l_mProcess.Id &&
-                    l_Process.MainModule != null &&
-                    l_Process.MainModule.FileName != null &&
-                    IsSamePath(Path.GetDirectoryName(l_Process.MainModule.FileName), Constants.LauncherWorkingPath))
+                // copies in other folders only relaunch. A copy whose module this one may not read,
+                // as the elevated working copy seen from one that isn't elevated, counts as well.
+                // If no such process is found, startup continues.
+                bool l_IsWorkingCopy;
+                try
+                {
+                    l_IsWorkingCopy = l_Process.MainModule != null &&
+                        l_Process.MainModule.FileName != null &&
+                        IsSamePath(Path.GetDirectoryName(l_Process.MainModule.FileName), Constants.LauncherWorkingPath);
+                }
+                catch (Win32Exception)
+                {
+                    l_IsWorkingCopy = true;
+                }
+
+                if (l_Process.Id != l_mProcess.Id && l_IsWorkingCopy)
                 {
                     // Get PID before using it
                     int l_PID = l_Process.Id;

@@ -27,6 +27,7 @@ namespace ZaltaTor.Services
 
         private DepotInstance.EStatus m_PrevDepotStatus;
         private Timer? m_DepotRefreshTimer;
+        private int m_Refreshing;
 
         public GameCardService(DepotInstance p_DepotInstance)
         {
@@ -48,24 +49,36 @@ namespace ZaltaTor.Services
 
         private void RefreshDepot(object? e)
         {
-            DepotInstance.Update();
-
-            // An unchanged status is skipped, except NotOk and UpdateConsumed, which are reported
-            // on every tick even when repeated.
-            if (DepotInstance.Status == m_PrevDepotStatus
-                && DepotInstance.Status != DepotInstance.EStatus.NotOk
-                && DepotInstance.Status != DepotInstance.EStatus.UpdateConsumed)
+            // A tick that starts while the previous one still runs, as when the UI thread is busy
+            // and Invoke below waits, is skipped.
+            if (Interlocked.Exchange(ref m_Refreshing, 1) == 1)
                 return;
 
-            // The previous status is updated before dispatching, so the handler gets (new, old)
-            // and the next tick compares against the new value.
-            var l_Old           =  m_PrevDepotStatus;
-            m_PrevDepotStatus   =  DepotInstance.Status;
+            try
+            {
+                DepotInstance.Update();
 
-            // Invoke blocks this timer thread until the handler has run on the UI thread.
-            Application.Current.Dispatcher.Invoke(() => {
-                OnDepotStateChanged?.Invoke(DepotInstance.Status, l_Old);
-            });
+                // An unchanged status is skipped, except NotOk and UpdateConsumed, which are
+                // reported on every tick even when repeated.
+                if (DepotInstance.Status == m_PrevDepotStatus
+                    && DepotInstance.Status != DepotInstance.EStatus.NotOk
+                    && DepotInstance.Status != DepotInstance.EStatus.UpdateConsumed)
+                    return;
+
+                // The previous status is updated before dispatching, so the handler gets (new, old)
+                // and the next tick compares against the new value.
+                var l_Old           =  m_PrevDepotStatus;
+                m_PrevDepotStatus   =  DepotInstance.Status;
+
+                // Invoke blocks this timer thread until the handler has run on the UI thread.
+                Application.Current.Dispatcher.Invoke(() => {
+                    OnDepotStateChanged?.Invoke(DepotInstance.Status, l_Old);
+                });
+            }
+            finally
+            {
+                Interlocked.Exchange(ref m_Refreshing, 0);
+            }
         }
 
         public void FetchServersStatus(GameCardViewModel p_GameCardViewModel)

@@ -60,6 +60,16 @@ public partial class GameCard : System.Windows.Controls.UserControl
    }
 
    /// <summary>
+   /// Loaded subscribes again and fetches the servers' status anew, so their elements go too.
+   /// </summary>
+   private void GameCard_OnUnloaded(object p_Sender, System.Windows.RoutedEventArgs p_E)
+   {
+      this.m_GameCardViewModel.e_AddUiServerElementRequested -= ViewModel_AddUiServerElementRequested;
+      this.m_GameCardViewModel.e_AddUiServerSelectorElementRequested -= ViewModel_AddUiServerSelectorElementRequested;
+      this.ServerStatusGrid.Children.Clear();
+   }
+
+   /// <summary>
    /// With no selection an empty name is passed on.
    /// </summary>
    private void ServerSelector_OnSelectionChanged(object p_Sender, SelectionChangedEventArgs p_E)

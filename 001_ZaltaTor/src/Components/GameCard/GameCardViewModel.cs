@@ -567,8 +567,8 @@ namespace ZaltaTor.Components.GameCard
 	        if (m_UnderlyingSettingsWindow != null && m_UnderlyingSettingsWindow.IsActive)
 		        return;
 	        
-            // Only these statuses change the menu entries. Any other status keeps their previous
-            // state.
+            // Only these statuses change the menu entries. Any other status hides Settings and
+            // keeps the others' previous state.
             switch (GameCardService.DepotInstance.Status)
             {
                 case DepotInstance.EStatus.Scanning:
@@ -593,8 +593,10 @@ namespace ZaltaTor.Components.GameCard
 	                Menu_UninstallButton.Visibility = Visibility.Visible;
 	                Menu_UninstallButton.IsEnabled = true;
                     break;
+                default:
+                    Menu_SettingsButton.Visibility = Visibility.Collapsed;
+                    break;
             }
-            Menu_SettingsButton.Visibility = Visibility.Collapsed;
 
             Application.Current.MainWindow.Effect = new BlurEffect
 	        {
