@@ -490,8 +490,8 @@ namespace ZaltaTor.Components.GameCard
 	        if (GameCardService.DepotInstance.Status != DepotInstance.EStatus.Updatable)
 		        return;
 	        
-	        // Nothing here re-enables the button, even after a failure message. Only the next
-	        // status callback does.
+	        // The next status callback enables the button again. A refused update leaves the
+	        // status as it was, so the failure message enables it here.
 	        ActionButton.IsEnabled = false;
 
 	        string messageToShow = string.Empty;
@@ -512,6 +512,7 @@ namespace ZaltaTor.Components.GameCard
 
 	        if (!string.IsNullOrEmpty(messageToShow))
 	        {
+		        ActionButton.IsEnabled = true;
 		        MessageWindow message = new(Application.Current.MainWindow, messageToShow, null, true, true);
 		        message.ShowDialog();
 	        }
@@ -652,7 +653,8 @@ namespace ZaltaTor.Components.GameCard
         {
 	        m_UnderlyingSettingsWindow?.Close();
 
-	        // The button stays disabled until the scan's status changes reach the callback.
+	        // The button stays disabled until the scan's status changes reach the callback. A
+	        // refused scan changes no status, so the failure message enables it again.
 	        ActionButton.IsEnabled = false;
 
 	        string messageToShow = string.Empty;
@@ -669,6 +671,7 @@ namespace ZaltaTor.Components.GameCard
 
 	        if (!string.IsNullOrEmpty(messageToShow))
 	        {
+		        ActionButton.IsEnabled = true;
 		        MessageWindow message = new(Application.Current.MainWindow, messageToShow, null, true, true);
 		        message.ShowDialog();
 	        }
