@@ -1,6 +1,6 @@
 namespace IxvaZo.Network
 {
-    public class BnetHttpHeader
+    public class BNetHttpHeader
     {
         public enum EType
         {
