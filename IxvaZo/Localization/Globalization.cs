@@ -20,11 +20,11 @@ namespace IxvaZo.Localization
             // change the result by changing that setting. The code is upper-cased because the
             // table keys are upper-case and the dictionary uses the default case-sensitive
             // comparer; for example "deu" would otherwise miss the "DEU" entry.
-            string s_Iso = RegionInfo.CurrentRegion.ThreeLetterISORegionName.ToUpper();
+            string l_Iso = RegionInfo.CurrentRegion.ThreeLetterISORegionName.ToUpper();
             // A lookup miss covers codes absent from the table, including non-country regions the
             // OS may report, and falls through to Unknown.
-            if (m_RegionByCountryCode.TryGetValue(s_Iso, out var s_Region))
-                return s_Region;
+            if (m_RegionByCountryCode.TryGetValue(l_Iso, out var l_Region))
+                return l_Region;
             return ERegion.Unknown;
         }
 

@@ -245,30 +245,30 @@ namespace IxvaZo.Network
             {
                 lock (m_Connections)
                 {
-                    if (m_Connections.TryGetValue(l_Key, out List<Connection> p_Connections))
+                    if (m_Connections.TryGetValue(l_Key, out List<Connection> l_Connections))
                     {
                         long l_CurrentTime = Time.UnixTimeNowMS();
                         //We find if we have a free connection we can use
-                        for (int i = 0; i < p_Connections.Count; i++)
+                        for (int i = 0; i < l_Connections.Count; i++)
                         {
-                            if (p_Connections[i].InUse)
+                            if (l_Connections[i].InUse)
                             {
                                 continue;
                             }
 
                             // Idle connections that are invalid are removed during the scan. i--
                             // keeps the index on the element that shifted into this slot.
-                            if (p_Connections[i].IsInvalid(l_CurrentTime))
+                            if (l_Connections[i].IsInvalid(l_CurrentTime))
                             {
                                 Logger.Log(ELogLevel.Debug, "[CP_SDK.Network][BNetHttpClient.GetOrCreateConnection] Cleared a connection to " + l_Key);
-                                p_Connections[i].Clear();
-                                p_Connections.Remove(p_Connections[i]);
+                                l_Connections[i].Clear();
+                                l_Connections.Remove(l_Connections[i]);
                                 i--;
                                 continue;
                             }
 
                             //We have an existing connection we can return
-                            l_ExistingConnection = p_Connections[i];
+                            l_ExistingConnection = l_Connections[i];
                             l_ExistingConnection.LastUseTime = Time.UnixTimeNowMS();
                             l_ExistingConnection.InUse = true;
                             l_ExistingConnection.UseCount++;
@@ -276,7 +276,7 @@ namespace IxvaZo.Network
                         }
 
                         // The per-key limit counts both busy and idle connections.
-                        l_CanCreateConnection = p_Connections.Count < BNetHttpConfig.MaxConnectionPerHostPortScheme;
+                        l_CanCreateConnection = l_Connections.Count < BNetHttpConfig.MaxConnectionPerHostPortScheme;
                     }
                     else
                     {
@@ -302,8 +302,8 @@ namespace IxvaZo.Network
             l_ExistingConnection.UseCount = 1;
             lock (m_Connections)
             {
-                if (m_Connections.TryGetValue(l_Key, out List<Connection> p_Connections))
-                    p_Connections.Add(l_ExistingConnection);
+                if (m_Connections.TryGetValue(l_Key, out List<Connection> l_Connections))
+                    l_Connections.Add(l_ExistingConnection);
                 else
                     m_Connections.Add(l_Key, new List<Connection>() { l_ExistingConnection });
             }

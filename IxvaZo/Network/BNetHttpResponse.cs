@@ -23,7 +23,7 @@ namespace IxvaZo.Network
 		private ulong m_ReceivedDataLength;
 
 		private bool m_IsInChunkedSection;
-		private bool m_ChunkedLastRecieved;
+		private bool m_ChunkedLastReceived;
 		private bool m_ChunkedEncoding;
 		private ulong m_CurrentChunkSize;
 		private ulong m_CurrentChunkReceived;
@@ -91,7 +91,7 @@ namespace IxvaZo.Network
 
 				if (HasBody == true && m_ContentLength.HasValue && m_ContentLength == m_ReceivedDataLength)
 					FullyParsed = true;
-				else if (HasBody == true && m_ChunkedEncoding == true && m_ChunkedLastRecieved == true)
+				else if (HasBody == true && m_ChunkedEncoding == true && m_ChunkedLastReceived == true)
 					FullyParsed = true;
 				else if (HasBody == false && m_HeadersParsed)
 					FullyParsed = p_Connection.Socket.Available == 0;
@@ -268,7 +268,7 @@ namespace IxvaZo.Network
 						if (lineEnd != -1)
 						{
 							m_BufferPosition = lineEnd + s_LineEnding.Length;
-							m_ChunkedLastRecieved = true;
+							m_ChunkedLastReceived = true;
 							return false;
 						}
 					}
@@ -289,7 +289,7 @@ namespace IxvaZo.Network
 				int bufferLeft = m_BufferLastRead - m_BufferPosition;
 				ulong chunkLeft = m_CurrentChunkSize - m_CurrentChunkReceived;
 
-				ulong chunkToRead = (ulong)Math.Min((ulong)bufferLeft, chunkLeft);
+				ulong chunkToRead = Math.Min((ulong)bufferLeft, chunkLeft);
 
 				if (chunkToRead > 0)
 				{
@@ -332,7 +332,7 @@ namespace IxvaZo.Network
 					m_BufferPosition += s_LineEnding.Length;
 					m_IsInChunkedSection = false;
 					// The zero-size chunk ends the body, also when its CRLF came in a later read.
-					m_ChunkedLastRecieved = m_CurrentChunkSize == 0;
+					m_ChunkedLastReceived = m_CurrentChunkSize == 0;
 				}
 
 				return m_BufferLastRead - m_BufferPosition > 0;
@@ -386,7 +386,7 @@ namespace IxvaZo.Network
 			}
 			else
 			{
-				if (m_ChunkedEncoding && m_ChunkedLastRecieved)
+				if (m_ChunkedEncoding && m_ChunkedLastReceived)
 					return false;
 
 				if (HasBody == false || m_ReceivedDataLength >= m_ContentLength)
