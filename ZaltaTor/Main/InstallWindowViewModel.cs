@@ -46,8 +46,8 @@ namespace ZaltaTor.Main
             // above zero.
             RemainingSize = new TextBlockBinding()
             {
-                Text = CalculateRemainingSize(out var s_result),
-                ForegroundBrush = (s_result < p_DepotInstance.InstallationSize) ? new SolidColorBrush(System.Windows.Media.Colors.Red) : new SolidColorBrush(System.Windows.Media.Colors.LimeGreen),
+                Text = CalculateRemainingSize(out var l_Result),
+                ForegroundBrush = (l_Result < p_DepotInstance.InstallationSize) ? new SolidColorBrush(System.Windows.Media.Colors.Red) : new SolidColorBrush(System.Windows.Media.Colors.LimeGreen),
             };
 
             DirectoryButton = new ButtonBinding()
@@ -101,9 +101,8 @@ namespace ZaltaTor.Main
 
         private void RefreshRemainingSize()
         {
-            CalculateRemainingSize(out var s_Bits);
-            RemainingSize.Text = CalculateRemainingSize(out var s_Result);
-            RemainingSize.ForegroundBrush = (s_Result < m_DepotInstance.InstallationSize) ? new SolidColorBrush(System.Windows.Media.Colors.Red) : new SolidColorBrush(System.Windows.Media.Colors.LimeGreen);
+            RemainingSize.Text = CalculateRemainingSize(out var l_Result);
+            RemainingSize.ForegroundBrush = (l_Result < m_DepotInstance.InstallationSize) ? new SolidColorBrush(System.Windows.Media.Colors.Red) : new SolidColorBrush(System.Windows.Media.Colors.LimeGreen);
         }
 
         /// <summary>

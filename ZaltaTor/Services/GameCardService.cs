@@ -151,7 +151,7 @@ namespace ZaltaTor.Services
                         UiBindServerTexts[l_ServerName] = new ServerBrushClass()
                         {
                             Text  = l_Icon,
-                            Color = new SolidColorBrush(l_StatusIsOnline? Color.FromRgb(22, 214, 180) : Color.FromRgb(255, 0, 0))
+                            Color = new SolidColorBrush(l_Color)
                         };
 
                         p_GameCardViewModel.OnAddUiServerElementRequested(

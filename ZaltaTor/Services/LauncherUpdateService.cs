@@ -121,7 +121,7 @@ namespace ZaltaTor.Services
         {
             // Bytes to MiB: 1,572,864 bytes gives 1.50. The total is shown as at least 1.00, so
             // small downloads never read "/0.00 MB".
-            var l_Result = (float)p_Value / 1024f / 1024f;
+            var l_Result = p_Value / 1024f / 1024f;
 
             if (p_ShouldRound && l_Result < 1)
                 l_Result = 1;
