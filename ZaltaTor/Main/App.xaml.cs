@@ -77,7 +77,7 @@ public partial class App : Application
         if (!l_CreatedNew && !s_Mutex.WaitOne(1000)) // Mutex already exist
         {
             Logger.Log(ELogLevel.Info, $"[App][OnStartup] Mutex already exit, wait failed");
-            Process l_mProcess = Process.GetCurrentProcess();
+            Process l_CurrentProcess = Process.GetCurrentProcess();
             foreach (Process l_Process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Constants.ExecutableName)))
             {
                 // Only a copy running from the working folder counts as the open launcher, since
@@ -96,14 +96,11 @@ public partial class App : Application
                     l_IsWorkingCopy = true;
                 }
 
-                if (l_Process.Id != l_mProcess.Id && l_IsWorkingCopy)
+                if (l_Process.Id != l_CurrentProcess.Id && l_IsWorkingCopy)
                 {
-                    // Get PID before using it
-                    int l_PID = l_Process.Id;
-
                     // Bring the window to front
                     SetForegroundWindow(l_Process.MainWindowHandle);
-                    Logger.Log(ELogLevel.Info, $"[App][OnStartup] Bringing process {l_PID} window to front");
+                    Logger.Log(ELogLevel.Info, $"[App][OnStartup] Bringing process {l_Process.Id} window to front");
 
                     // Release mutex before exiting
                     SafeReleaseMutex();
@@ -315,8 +312,8 @@ public partial class App : Application
 
     private void StartMainWindow()
     {
-        SettingsService l_SR = new();
-        MainWindowViewModel l_VM = new(new(new(new(Constants.GameAppID)), l_SR), new());
+        SettingsService l_SettingsService = new();
+        MainWindowViewModel l_VM = new(new(new(new(Constants.GameAppID)), l_SettingsService), new());
         MainWindow = new Main.MainWindow()
         {
             DataContext = l_VM
@@ -400,9 +397,9 @@ public partial class App : Application
         {
             // FileShare.None makes the open fail while any other handle is open, which is what
             // marks the file as busy.
-            using (FileStream _ = File.Open(p_Path, FileMode.Open, FileAccess.Read, FileShare.None))
+            using (FileStream l_FileStream = File.Open(p_Path, FileMode.Open, FileAccess.Read, FileShare.None))
             {
-                _.Close();
+                l_FileStream.Close();
             }
         }
         catch (Exception l_Exception)

@@ -335,8 +335,8 @@ namespace ZaltaTor.Components.GameCard
 			        {
 				        // ShowDialog blocks this callback until the user closes the error, and it
 				        // is shown once per change into Error.
-				        MessageWindow e = new(Application.Current.MainWindow, "Error while updating the game. Please check your internet connection.\n" + GameCardService.DepotInstance.LatestError, null, true, true);
-				        e.ShowDialog();
+				        MessageWindow message = new(Application.Current.MainWindow, "Error while updating the game. Please check your internet connection.\n" + GameCardService.DepotInstance.LatestError, null, true, true);
+				        message.ShowDialog();
 				        break;
 			        }
 		        }
@@ -466,9 +466,9 @@ namespace ZaltaTor.Components.GameCard
 	        
 	        // The x86 Program Files folder and the manifest's default folder are passed to the
 	        // install window as separate arguments.
-	        string programFilesFolderPath = GameCardService.DepotInstance.DepotManifest.DefaultFolder;
-	        string gamesFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-	        InstallWindowViewModel installWindowViewModel = new(GameCardService.DepotInstance, gamesFolderPath, programFilesFolderPath);
+	        string gameFolderName = GameCardService.DepotInstance.DepotManifest.DefaultFolder;
+	        string programFilesFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+	        InstallWindowViewModel installWindowViewModel = new(GameCardService.DepotInstance, programFilesFolderPath, gameFolderName);
 	        InstallWindow window = new()
 	        {
 		        DataContext = installWindowViewModel,
@@ -628,8 +628,7 @@ namespace ZaltaTor.Components.GameCard
 
 	        if (m_SettingsWindow != null)
 	        {
-		        bool activated = m_SettingsWindow.Activate();
-		        if (activated == false)
+		        if (m_SettingsWindow.Activate() == false)
 		        {
 			        Debugger.Break();
 		        }

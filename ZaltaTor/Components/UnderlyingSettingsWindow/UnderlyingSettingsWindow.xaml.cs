@@ -46,8 +46,8 @@ namespace ZaltaTor.Components.UnderlyingSettingsWindow
         /// </summary>
         public Point GetMousePosition()
         {
-            System.Drawing.Point _tmp = Forms.Control.MousePosition;
-            return new Point(_tmp.X, _tmp.Y);
+            System.Drawing.Point _mousePosition = Forms.Control.MousePosition;
+            return new Point(_mousePosition.X, _mousePosition.Y);
         }
     }
 }
