@@ -26,12 +26,21 @@ namespace IxvaZo.Tests
             StartOptionFile = "option.txt",
         };
 
-        private static DepotInstance Install(uint p_DepotID, string p_Folder)
+        /// <summary>
+        /// Publishes build 1 of the game afresh and waits until the depot can install it.
+        /// </summary>
+        private static DepotInstance Installable(uint p_DepotID)
         {
             CdnDepot.Reset(p_DepotID);
             CdnDepot.Publish(p_DepotID, GameManifest(1), s_GameFiles);
             DepotInstance l_Depot = new DepotInstance(p_DepotID);
             CdnDepot.WaitFor(l_Depot, EStatus.Installable);
+            return l_Depot;
+        }
+
+        private static DepotInstance Install(uint p_DepotID, string p_Folder)
+        {
+            DepotInstance l_Depot = Installable(p_DepotID);
             Assert.Equal(EInstallResult.Success, l_Depot.DoInstall(p_Folder));
             CdnDepot.WaitFor(l_Depot, EStatus.Playable);
             return l_Depot;
@@ -65,11 +74,8 @@ namespace IxvaZo.Tests
         public void Game_InstallsIntoTheChosenFolder()
         {
             string l_Folder = CdnDepot.NewFolder();
-            CdnDepot.Reset(910001);
-            CdnDepot.Publish(910001, GameManifest(1), s_GameFiles);
-            using DepotInstance l_Depot = new DepotInstance(910001);
+            using DepotInstance l_Depot = Installable(910001);
 
-            CdnDepot.WaitFor(l_Depot, EStatus.Installable);
             Assert.Equal(s_GameFiles.Values.Sum(x => x.Length), l_Depot.InstallationSize);
             Assert.Equal(EInstallResult.Success, l_Depot.DoInstall(l_Folder));
             CdnDepot.WaitFor(l_Depot, EStatus.Playable);
@@ -180,10 +186,7 @@ namespace IxvaZo.Tests
         [Fact]
         public void InstallableGame_RefusesABadPathAndPlay()
         {
-            CdnDepot.Reset(910006);
-            CdnDepot.Publish(910006, GameManifest(1), s_GameFiles);
-            using DepotInstance l_Depot = new DepotInstance(910006);
-            CdnDepot.WaitFor(l_Depot, EStatus.Installable);
+            using DepotInstance l_Depot = Installable(910006);
             string l_File = Path.GetTempFileName();
 
             Assert.Equal(EPlayResult.NotUpdated, l_Depot.DoPlay());
